@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using ZalriDor.OggVorbisGlue;
 
@@ -68,6 +69,12 @@ namespace ZalriDor.Tests
             Buffer.BlockCopy(pcm, 0, samples, 0, pcm.Length);
             int crossings = Enumerable.Range(1, samples.Length - 1).Count(i => (samples[i - 1] < 0) != (samples[i] < 0));
             Assert.InRange(crossings, 4 * 440 * 0.95, 4 * 440 * 1.05);
+
+            // A stream cut short in its last page gives the samples of the pages before it, and returns.
+            byte[] longer = Encode(Sine.Concat(Sine).ToArray());
+            Task<MemoryStream> cut = Task.Run(() => OggVorbisHandler.DecodeStream(new MemoryStream(longer, 0, longer.Length - 1)));
+            Assert.True(cut.Wait(30000));
+            Assert.InRange(cut.Result.Length, 1, pcm.Length * 2 - 1);
         }
 
         [Fact]

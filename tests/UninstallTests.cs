@@ -28,8 +28,11 @@ namespace ZalriDor.Tests
         readonly string _folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
         readonly string _driver;
         readonly string _browser;
-        readonly RegistryKey _soundMapper;
-        readonly RegistryKey _installInfo;
+
+        // Opened anew for each use: on Mono, closing a writable key, as the uninstall does, ends every
+        // other open handle to that key in the process.
+        static RegistryKey SoundMapper => Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Multimedia\Sound Mapper");
+        static RegistryKey InstallInfo => Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZalriDor\InstallInfo");
 
         public UninstallTests()
         {
@@ -48,10 +51,8 @@ namespace ZalriDor.Tests
             Registry.LocalMachine.DeleteSubKeyTree("SOFTWARE", false);
             Registry.CurrentUser.DeleteSubKeyTree("Software", false);
             Registry.ClassesRoot.CreateSubKey(@"HTTP\shell\open\command").SetValue(null, "\"" + _browser + "\" %1");
-            _soundMapper = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Multimedia\Sound Mapper");
-            _soundMapper.SetValue("Record", "ZalriDor Audio Driver");
-            _soundMapper.SetValue("ConsoleVoiceComRecord", "ZalriDor Audio Driver");
-            _installInfo = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZalriDor\InstallInfo");
+            SoundMapper.SetValue("Record", "ZalriDor Audio Driver");
+            SoundMapper.SetValue("ConsoleVoiceComRecord", "ZalriDor Audio Driver");
         }
 
         void Uninstall(string isJr = "1", string progID = "4099")
@@ -89,22 +90,22 @@ namespace ZalriDor.Tests
         [Fact]
         public void LastUserRemovesTheDriverAndItsRecordingDevice()
         {
-            _installInfo.SetValue("AudioDriverRefCnt", 1);
+            InstallInfo.SetValue("AudioDriverRefCnt", 1);
             Uninstall();
             Assert.Equal("u", Recorded(_driver + ".args"));
-            Assert.Empty(_soundMapper.GetValueNames());
-            Assert.Null(_installInfo.GetValue("AudioDriverRefCnt"));
+            Assert.Empty(SoundMapper.GetValueNames());
+            Assert.Null(InstallInfo.GetValue("AudioDriverRefCnt"));
         }
 
         #region The driver stays, or its removal fails
         [Fact]
         public void RefCountAboveOneIsLoweredAndKeepsTheDriver()
         {
-            _installInfo.SetValue("AudioDriverRefCnt", 3);
+            InstallInfo.SetValue("AudioDriverRefCnt", 3);
             Uninstall();
-            Assert.Equal(2, _installInfo.GetValue("AudioDriverRefCnt"));
+            Assert.Equal(2, InstallInfo.GetValue("AudioDriverRefCnt"));
             Assert.False(File.Exists(_driver + ".args"));
-            Assert.Equal(2, _soundMapper.GetValueNames().Length);
+            Assert.Equal(2, SoundMapper.GetValueNames().Length);
         }
 
         [Fact]
@@ -118,11 +119,11 @@ namespace ZalriDor.Tests
         [Fact]
         public void AnotherRecordingDeviceIsLeftAlone()
         {
-            _soundMapper.SetValue("Record", "Microphone");
+            SoundMapper.SetValue("Record", "Microphone");
             Uninstall();
             Assert.Equal("u", Recorded(_driver + ".args"));
-            Assert.Equal("Microphone", _soundMapper.GetValue("Record"));
-            Assert.NotNull(_soundMapper.GetValue("ConsoleVoiceComRecord"));
+            Assert.Equal("Microphone", SoundMapper.GetValue("Record"));
+            Assert.NotNull(SoundMapper.GetValue("ConsoleVoiceComRecord"));
         }
 
         [Fact]
@@ -131,7 +132,7 @@ namespace ZalriDor.Tests
             File.Delete(_driver);
             Uninstall();
             Assert.Contains(new EventLog("SB Install").Entries.Cast<EventLogEntry>(), entry => entry.Message.StartsWith("Exception = "));
-            Assert.Equal(2, _soundMapper.GetValueNames().Length);
+            Assert.Equal(2, SoundMapper.GetValueNames().Length);
         }
         #endregion
 
@@ -149,7 +150,7 @@ namespace ZalriDor.Tests
         [InlineData("MorphVOXPro4_5.0.exe", true)]
         public void InstallFileOfTheSameProductHidesThePage(string installFile, bool page)
         {
-            _installInfo.SetValue("InstallFile1", "/opt/zd/" + installFile);
+            InstallInfo.SetValue("InstallFile1", "/opt/zd/" + installFile);
             Uninstall();
             Thread.Sleep(3000);
             Assert.Equal(page, File.Exists(_browser + ".url"));

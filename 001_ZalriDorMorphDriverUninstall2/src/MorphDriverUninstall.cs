@@ -181,6 +181,9 @@ namespace ZalriDor.MorphDriverUninstall2
                     // forget it
                 }
             }
+
+            Debug.Listeners.Remove(listener);
+            listener.Close();
         }
         private string GetDefaultBrowserPath()
         {
@@ -202,12 +205,12 @@ namespace ZalriDor.MorphDriverUninstall2
                         browserPath = command.ToString().ToLower().Replace("\"", "");
                         // The command usually looks like "...exe" %1. After the quotes are
                         // removed, everything past the last ".exe" is cut off. If ".exe" is not
-                        // present at all, LastIndexOf gives -1, so the result is the first 3
-                        // characters.
+                        // present at all, the path is empty and the URL goes to the shell.
                         if (!browserPath.EndsWith("exe"))
                         {
                             //get rid of everything after the ".exe"
-                            browserPath = browserPath.Substring(0, browserPath.LastIndexOf(".exe") + 4);
+                            int exeEnd = browserPath.LastIndexOf(".exe");
+                            browserPath = exeEnd < 0 ? string.Empty : browserPath.Substring(0, exeEnd + 4);
                         }
                     }
                 }
@@ -273,6 +276,10 @@ namespace ZalriDor.MorphDriverUninstall2
                     // DeleteValue throws if this value is missing. The caller's catch absorbs
                     // that, and "Record" has already been removed by then.
                     subKey.DeleteValue("ConsoleVoiceComRecord");
+                }
+                if (subKey != null)
+                {
+                    subKey.Close();
                 }
             }
         }
@@ -466,8 +473,10 @@ namespace ZalriDor.MorphDriverUninstall2
                     if (subKey != null)
                     {
                         RegistryKey otherApp = subKey.OpenSubKey(upgradeCode);
+                        subKey.Close();
                         if (otherApp != null)
                         {
+                            otherApp.Close();
                             // Another SB app is installed, do not uninstall driver
                             allowDeleteDriver = false;
                             break;
@@ -505,6 +514,7 @@ namespace ZalriDor.MorphDriverUninstall2
                             sbKey.SetValue("AudioDriverRefCnt", cnt);
                         }
                     }
+                    sbKey.Close();
                 }
             }
 

@@ -35,7 +35,7 @@ public class OggVorbisHandler{
 		// A zero handle means the first block was not accepted, and an empty stream is returned.
 		if(0 != oggHandle.ToInt64()){
 			bool eof = false;
-			while(false == LibWrapOggVorbis.OggVorbisEOS(oggHandle)){
+			while(false == LibWrapOggVorbis.OggVorbisEOS(oggHandle) && !eof){
 				int samples = LibWrapOggVorbis.OggVorbisDecodeData(
 					oggHandle,
 					out pdata);
@@ -77,7 +77,7 @@ public class OggVorbisHandler{
 					}
 				}
 			}
-			// Drains samples still buffered once the end of stream is reported.
+			// Drains samples still buffered once the end of stream is reported or the input runs out.
 			int lastSamples = LibWrapOggVorbis.OggVorbisDecodeData(
 				oggHandle,
 				out pdata);
