@@ -128,11 +128,8 @@ namespace ZalriDor.MorphDriverUninstall2
 
                     Process procInstaller = Process.Start(psi);
                     // The wait is required because RemoveDefaultDevice must run only after the
-                    // driver uninstaller has finished. The exit code is read but does not affect
-                    // the flow.
+                    // driver uninstaller has finished. The exit code does not affect the flow.
                     procInstaller.WaitForExit();
-
-                    int driverExit = procInstaller.ExitCode;
 
                     // reset the Default recording device if it was our driver
                     RemoveDefaultDevice();
