@@ -357,8 +357,8 @@ namespace ZalriDor.MorphDriverUninstall2
                         // not.
                         if (fileTitle.StartsWith(appName))
                         {
-                            string[] extPart = fileTitle.Split(new char[] { '_' });
-                            if (extPart.Length > 0 && extPart[0] == appName)
+                            string[] titleParts = fileTitle.Split(new char[] { '_' });
+                            if (titleParts.Length > 0 && titleParts[0] == appName)
                             {
                                 installFileName = fileName;
                             }
@@ -485,13 +485,13 @@ namespace ZalriDor.MorphDriverUninstall2
                 RegistryKey sbKey = key.OpenSubKey(@"SOFTWARE\ZalriDor\InstallInfo", true);
                 if (sbKey != null)
                 {
-                    object _val = sbKey.GetValue("AudioDriverRefCnt");
-                    if (_val != null)
+                    object refCntValue = sbKey.GetValue("AudioDriverRefCnt");
+                    if (refCntValue != null)
                     {
                         // The cast assumes the value was stored as a DWORD; any other registry
                         // type throws, and nothing in this method catches it, so the exception
                         // leaves Uninstall before the driver step.
-                        int cnt = (int)_val;
+                        int cnt = (int)refCntValue;
                         if (cnt > 1)
                         {
                             // another installed client maintains a ref
