@@ -33,7 +33,7 @@ public class OggVorbisHandler{
 		int readBytes = inData.Read(temp, 0, FRAME_SIZE);
 		IntPtr oggHandle = LibWrapOggVorbis.OggVorbisOpen(temp, readBytes);
 		// A zero handle means the first block was not accepted, and an empty stream is returned.
-		if(0 != oggHandle.ToInt64()){
+		if(oggHandle != IntPtr.Zero){
 			bool eof = false;
 			while(false == LibWrapOggVorbis.OggVorbisEOS(oggHandle) && !eof){
 				int samples = LibWrapOggVorbis.OggVorbisDecodeData(
